@@ -57,7 +57,7 @@ namespace MsiCleanup
         }
       }
 
-      for (int j = 0; j < 100; j++)
+      for (int j = 0; fileToInstall != null && j < 100; j++)
       {
         msiData = DetermineMsiData(new FileInfo(fileToInstall));
       }
