@@ -38,7 +38,7 @@ namespace MsiCleanup
 
         // Only an exact, case-sensitive match of the Manufacturer value marks a package for
         // deletion.
-        if (msiData[PropertyName].ToString() == PropertyNameValue)
+        if (msiData?[PropertyName]?.ToString() == PropertyNameValue)
         {
           try
           {

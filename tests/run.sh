@@ -6,8 +6,8 @@ dir=$(mktemp -d) && trap 'rm -rf "$dir"' EXIT
 passed=0 failed=0
 check() { if [ $? -eq 0 ]; then passed=$((passed + 1)); else failed=$((failed + 1)); echo "FAIL: $1"; fi; }
 folder() { rm -rf "$dir/win" && mkdir -p "$dir/win/Installer"; }
-msi() { # msi NAME MANUFACTURER
-  printf 'Property\tValue\ns72\tl0\nProperty\tProperty\nManufacturer\t%s\nProductLanguage\t1033\n' "$2" >"$dir/Property.idt"
+msi() { # msi NAME MANUFACTURER, with no Manufacturer row when it is empty
+  printf 'Property\tValue\ns72\tl0\nProperty\tProperty\n%bProductLanguage\t1033\n' "${2:+Manufacturer\t$2\n}" >"$dir/Property.idt"
   msibuild "$dir/win/Installer/$1.msi" -i "$dir/Property.idt"
 }
 run() { MONO_IOMAP=all windir="$dir/win" temp="$dir" mono bin/Debug/net48/MsiCleanup.exe "$@"; }
@@ -15,7 +15,7 @@ listed() { # listed TEXT: TEXT is the listing and deletion of a.msi alone
   f=${1%%$'\n'*} && f=${f#Msi 0: } && [[ $f == */a.msi ]] && [ "$1" = "Msi 0: $f"$'\n'"$f deleted." ]
 }
 
-folder && msi a "Matrox Imaging" && msi b "matrox imaging" && msi c "Other"
+folder && msi a "Matrox Imaging" && msi b "matrox imaging" && msi c ""
 out=$(run)
 listed "$out" && [ "$(ls "$dir/win/Installer" | tr '\n' ' ')" = "b.msi c.msi " ]
 check "cleanup deletes and lists the matching package alone"
