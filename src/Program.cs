@@ -68,12 +68,12 @@ namespace MsiCleanup
       Thread.Sleep(10000);
 
       // A failed delete only logs its message, so the remaining packages are still attempted.
-      foreach (string filetoDelete in filesToBeDeleted)
+      foreach (string fileToDelete in filesToBeDeleted)
       {
         try
         {
-          File.Delete(filetoDelete);
-          Console.WriteLine("{0} deleted.", filetoDelete);
+          File.Delete(fileToDelete);
+          Console.WriteLine("{0} deleted.", fileToDelete);
         }
         catch (Exception ex)
         {
